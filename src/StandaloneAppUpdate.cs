@@ -84,7 +84,7 @@ internal static class StandaloneAppUpdate {
         ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
         // Redirects are off so that only the two addresses accepted by CheckUrl are ever
         // contacted.
-        HttpWebRequest r=(HttpWebRequest)WebRequest.Create(url); r.AllowAutoRedirect=false; r.Timeout=8000; r.ReadWriteTimeout=8000; r.CachePolicy=new RequestCachePolicy(RequestCacheLevel.NoCacheNoStore); r.UserAgent=Product+"/"+AppVersion.Text;
+        HttpWebRequest r=(HttpWebRequest)WebRequest.Create(url); r.AllowAutoRedirect=false; r.Timeout=8000; r.ReadWriteTimeout=8000; r.CachePolicy=new RequestCachePolicy(RequestCacheLevel.NoCacheNoStore); r.UserAgent=Product+"/"+ProductVersion.Value;
         using (HttpWebResponse resp=(HttpWebResponse)r.GetResponse()) {
             // ContentLength is -1 when the header is absent. That passes here, and the read loop
             // enforces the limit instead.
@@ -229,7 +229,7 @@ internal static class StandaloneAppUpdate {
         try {
             status("Checking for app updates...");
             Release r = await Task.Run(()=>ParseRelease(get(new Uri(Feed),65536)));
-            if(ParseVersion(r.version)<=ParseVersion(AppVersion.Text)) { status("App is up to date."); return false; }
+            if(ParseVersion(r.version)<=ParseVersion(ProductVersion.Value)) { status("App is up to date."); return false; }
             status("Downloading app v"+r.version+"...");
             await Task.Run(()=>Prepare(root,r,get));
             if(!canRestart()) { status("Update downloaded. Reopen the app to finish."); return false; }
