@@ -115,8 +115,8 @@ internal static class StandaloneAppUpdate {
         }
         Require(!name.Split('/')[0].Equals(StageName,StringComparison.OrdinalIgnoreCase), "Update archive uses its working folder.");
         string full=Path.GetFullPath(Path.Combine(root,name.Replace('/',Path.DirectorySeparatorChar)));
-        // The trailing backslash keeps "C:\App2\x" from passing as inside "C:\App".
-        Require(full.StartsWith(Path.GetFullPath(root).TrimEnd('\\')+"\\",StringComparison.OrdinalIgnoreCase), "Update path leaves the app folder.");
+        // The trailing separator keeps "C:\App2\x" from passing as inside "C:\App".
+        Require(full.StartsWith(Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase), "Update path leaves the app folder.");
         NoLinks(root);
         // Every existing component under the root is checked for reparse points, not only the
         // final path.

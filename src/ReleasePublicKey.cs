@@ -1,0 +1,4 @@
+static class ReleasePublicKey
+{
+    internal const string Xml = "<RSAKeyValue><Modulus>wMJYWMYpOtR4EtD81XL74HMZaXYha+/TN44cEBCSx08CBWOafblEKCmNVEP7gvA3k9+dUD/sr4eTL5mImujNq26aP1I0AOHBEoE1BUZB+bzFaMzN+m9K0FL/Vj50hOhkROECS7/TX2ZpOlba6UMqyoaEhG70I3UDkOyyrjfDlnrEQK66J/kCGsCiYv1CO1viDhGxCCbu33fQ7MqcMRoFVmQWng7TB3z5ee5q1GJPvgf7AGh0DXb3IjQZrmK/BhvI3mOodm2XVRd2F2+5ZWArBxJcGpwI/P70LPpJfRGrBgD1vZ+XfAZLDwgG+78VaZlEyWWJeNSVAT/mQNu+5Vksi5xIq+WHlMeJD5Soha8uip19UXCP1uCu+Yy9GporXgFf3xS4NioabSxOzCtT3H4mGoso0weemQIhbrjedcUdVuMJWZ/vjfunRH0xAIj2fKeS695ZiyqzQPZrgCMI58rlZfjdHjd0+b8KFH9dHNkPAjrBZjYP8c4EO8TiYD4q7D2N</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
+}
