@@ -342,7 +342,7 @@ internal static class StandaloneAppUpdate {
     internal static int Helper(string[] args) {
         Require(!new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator), "Run automatic updates without administrator rights.");
         Require(args.Length==3, "Invalid updater arguments.");
-        string helperDir=AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\');
+        string helperDir=AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
         // The helper only runs as the apply.exe copy inside the stage folder, whose parent is
         // taken as the app root.
         Require(Path.GetFileName(helperDir)==StageName, "Run the app normally to update it.");
