@@ -1,5 +1,7 @@
 using System;
+using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 using Xunit;
 
@@ -39,6 +41,24 @@ public class WindowTests
             window.Choose(Folder());
             Assert.Equal(msfs,window.folder.Text);
             Assert.Equal("Choose the folder containing FlightSimulator2024.exe with Browse.",window.status.Text);
+        }
+    }
+
+    [Fact]
+    public void LightThemeBoxSwitchesThePalette()
+    {
+        using(MainWindow window=Open(Folder("FlightSimulator2024.exe")))
+        {
+            CheckBox light=window.Controls.OfType<CheckBox>().Single(c=>c.Text=="Light theme");
+            light.Checked=true;
+            try
+            {
+                Assert.Equal(Color.FromArgb(0xED,0xF3,0xF7),window.BackColor);
+                Assert.Equal(Color.FromArgb(0x18,0x31,0x42),window.folder.ForeColor);
+                Assert.Equal(Color.FromArgb(0xFF,0xFF,0xFF),window.settings.Controls.OfType<Panel>().First().BackColor);
+            }
+            finally{ light.Checked=false; }
+            Assert.Equal(Color.FromArgb(0x0D,0x14,0x18),window.settings.BackColor);
         }
     }
 }
