@@ -74,7 +74,7 @@ internal sealed class MainWindow : Form
     void RefreshSettings(){ settings.RefreshValues(folder.Text.Length>0&&File.Exists(Path.Combine(folder.Text,"StandaloneGlass.ini"))); }
     async Task Run(bool remove)
     {
-        // "Confirm backup and replacement first." asks for the replace box before existing files are touched.
+        // The replace box is the confirmation that existing mod files may be backed up and replaced.
         string target=folder.Text; bool confirmed=replace.Checked; busy=true; status.Text=remove?"Uninstalling...":"Installing...";
         try{ status.Text=await Task.Run(()=>NativeInstaller.Run(root,target,remove,!remove&&confirmed,null)); }
         catch(Exception ex){ status.Text=ex.Message; }

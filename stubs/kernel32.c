@@ -107,12 +107,11 @@ int WritePrivateProfileStringW(const wchar16 *section, const wchar16 *key, const
     char *s = utf8(section), *k = utf8(key), *v = utf8(value), *p = utf8(path), *text = NULL;
     size_t size = 0;
     int ok = 0;
-    if (s && k && v && p) {
-        text = load(p, &size);
-        if (!text) { text = calloc(1, 1); size = 0; }
+    /* A missing file is written new. */
+    if (s && k && v && p && ((text = load(p, &size)) || (text = calloc(1, 1)))) {
         const char *section_end, *old, *nl = strstr(text, "\r\n") ? "\r\n" : "\n";
         const char *line = find(text, s, k, &section_end, &old), *keep, *rest;
-        FILE *f = text ? fopen(p, "wb") : NULL;
+        FILE *f = fopen(p, "wb");
         if (f) {
             if (line) {
                 /* Replaces the key's line from its start to its line ending. */
