@@ -39,7 +39,7 @@ internal sealed class MainWindow : Form
     internal MainWindow(string appRoot,string chosen,string selfTestPreview)
     {
         root=appRoot; preview=selfTestPreview;
-        Text="Standalone DLSS Glass Cockpit Refresh "+global::ProductVersion.Value; Icon=MirinorTheme.LoadIcon();
+        Text="Standalone DLSS Glass Cockpit Refresh v"+global::ProductVersion.Value; Icon=MirinorTheme.LoadIcon();
         ClientSize=new Size(656,520); FormBorderStyle=FormBorderStyle.FixedSingle; MaximizeBox=false; Font=new Font("Segoe UI",10);
         Controls.Add(new PictureBox{Image=MirinorTheme.LoadLogo(),Left=16,Top=12,Width=48,Height=48,SizeMode=PictureBoxSizeMode.Zoom});
         Controls.Add(new Label{Text="Standalone DLSS Glass Cockpit Refresh v"+global::ProductVersion.Value,Left=76,Top=24,Width=560,Height=26,Font=new Font("Segoe UI",13,FontStyle.Bold)});
