@@ -47,7 +47,7 @@ internal sealed class MainWindow : Form
         MirinorButton browse=new MirinorButton{Text="Browse",Left=526,Top=82,Width=114,Height=28};
         MirinorButton install=new MirinorButton{Text="Install / Update",Tag="primary",Left=16,Top=152,Width=200,Height=34};
         MirinorButton uninstall=new MirinorButton{Text="Uninstall",Left=226,Top=152,Width=150,Height=34};
-        settings=new GlassSettingsPanel(()=>Path.Combine(folder.Text,"StandaloneGlass.ini"),@"Local\StandaloneGlass.GreenTint"){Left=16,Top=196,Width=624,Height=270};
+        settings=new GlassSettingsPanel(Ini,@"Local\StandaloneGlass.GreenTint"){Left=16,Top=196,Width=624,Height=270};
         Controls.AddRange(new Control[]{folder,browse,replace,light,install,uninstall,settings,status});
         browse.Click+=delegate{ using(FolderBrowserDialog dialog=new FolderBrowserDialog()) if(dialog.ShowDialog(this)==DialogResult.OK) Choose(dialog.SelectedPath); };
         install.Click+=async delegate{ await Run(false); };
@@ -71,7 +71,8 @@ internal sealed class MainWindow : Form
         catch(InvalidOperationException ex){ status.Text=ex.Message; }
     }
     void Found(){ status.Text="MSFS 2024 found: "+folder.Text; RefreshSettings(); }
-    void RefreshSettings(){ settings.RefreshValues(folder.Text.Length>0&&File.Exists(Path.Combine(folder.Text,"StandaloneGlass.ini"))); }
+    string Ini(){ return Path.Combine(folder.Text,"StandaloneGlass.ini"); }
+    void RefreshSettings(){ settings.RefreshValues(folder.Text.Length>0&&File.Exists(Ini())); }
     async Task Run(bool remove)
     {
         // The replace box is the confirmation that existing mod files may be backed up and replaced.
