@@ -186,7 +186,9 @@ internal sealed class GlassSettingsPanel : UserControl
             extra.Checked=true; dark.Checked=true; seam.Checked=false;
             foreach(KeyValuePair<string,NumericUpDown> pair in values)
             {
-                pair.Value.Value=pair.Value.Maximum;
+                // The value is also saved directly, since a box already at its maximum raises no
+                // change and writes nothing.
+                pair.Value.Value=pair.Value.Maximum; Save(pair.Key,(int)pair.Value.Maximum);
                 // 999 is out of range for every option, so a missing key fails the check instead
                 // of matching.
                 if(GetPrivateProfileInt(Section(pair.Key),pair.Key,999,ini())!=(uint)pair.Value.Maximum) throw new Exception("Glass option write failed: "+pair.Key);

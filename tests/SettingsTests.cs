@@ -88,14 +88,18 @@ public class SettingsTests
     [Fact]
     public void SelfTestPassesWritesPreviewsAndKeepsTheIni()
     {
-        string msfs=Msfs(Stored.Replace("500","80")), preview=Path.Combine(msfs,"preview");
-        using(Process process=SelfTest(msfs,preview))
+        // The second file has no glass_strength, whose default is already its maximum.
+        foreach(string stored in new[]{Stored.Replace("500","80"),Stored.Replace("glass_strength=500\r\n","")})
         {
-            Assert.Equal("Self-test passed.",process.StandardOutput.ReadToEnd().Trim());
-            Assert.Equal(0,process.ExitCode);
+            string msfs=Msfs(stored), preview=Path.Combine(msfs,"preview");
+            using(Process process=SelfTest(msfs,preview))
+            {
+                Assert.Equal("Self-test passed.",process.StandardOutput.ReadToEnd().Trim());
+                Assert.Equal(0,process.ExitCode);
+            }
+            for(int p=0;p<3;p++) Assert.True(File.Exists(preview+".glass-"+p+".png"));
+            Assert.Equal(stored,File.ReadAllText(Path.Combine(msfs,"StandaloneGlass.ini")));
         }
-        for(int p=0;p<3;p++) Assert.True(File.Exists(preview+".glass-"+p+".png"));
-        Assert.Equal(Stored.Replace("500","80"),File.ReadAllText(Path.Combine(msfs,"StandaloneGlass.ini")));
     }
 
     [Fact]
