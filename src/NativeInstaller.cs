@@ -199,6 +199,9 @@ internal static class NativeInstaller
         }
         if (!committed)
         {
+            // A replace.tmp left by an interrupted replacement is this transaction's own copy, so
+            // it is removed before Atomic restores the originals through the same name.
+            string temp = Path.Combine(t, "replace.tmp"); if (File.Exists(temp)) File.Delete(temp);
             // Undo runs in reverse journal order, so the receipt (the last entry) is reverted
             // first.
             for (int i = log.entries.Count - 1; i >= 0; i--)
@@ -300,6 +303,9 @@ internal static class NativeInstaller
         if (!committed) foreach (var pair in old.files)
         {
             string target = TargetPath(root, pair.Key);
+            // A restore copy left by an interrupted legacy recovery is removed before Atomic reuses
+            // its name.
+            string restore = Path.Combine(backup, ".update-restore-" + pair.Key); Safe(restore); if (File.Exists(restore)) File.Delete(restore);
             if (!Equal(Digest(target), pair.Value.oldHash))
             {
                 if (pair.Value.oldHash == null) { if (File.Exists(target)) File.Delete(target); }

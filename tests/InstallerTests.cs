@@ -60,6 +60,9 @@ public class InstallerTests
     {
         File.WriteAllText(Live("dxgi.dll"),"original");
         var before=Release.Snapshot(msfs);
+        // Stopped while copying the receipt in, after dxgi.dll was replaced: the copy is left as replace.tmp.
+        Assert.Throws<TimeoutException>(()=>Run(false,true,n=>{ if(n==4){ string t=Live(NativeInstaller.TransactionName); File.Copy(Path.Combine(t,"new-4"),Path.Combine(t,"replace.tmp")); throw new TimeoutException(); } }));
+        Assert.Equal(before,Release.Snapshot(msfs));
         Assert.Throws<TimeoutException>(()=>Run(false,true,n=>{ if(n==3) throw new TimeoutException(); }));
         Assert.Equal(before,Release.Snapshot(msfs));
         Assert.Throws<TimeoutException>(()=>Run(false,true,n=>{ if(n==-1) throw new TimeoutException(); }));
@@ -76,6 +79,7 @@ public class InstallerTests
         Directory.CreateDirectory(backup);
         File.Copy(Live("dxgi.dll"),Path.Combine(backup,".update-old-dxgi.dll"));
         File.WriteAllText(Live("dxgi.dll"),"half-written update");
+        File.WriteAllText(Path.Combine(backup,".update-restore-dxgi.dll"),"copy left by an interrupted recovery");
         File.WriteAllText(Path.Combine(backup,".update.json"),"{\"files\":{\"dxgi.dll\":{\"oldHash\":\""+installed+"\",\"newHash\":\""+Release.Hash(Live("dxgi.dll"))+"\"}},\"oldReceiptHash\":\""+receipt+"\",\"newReceiptHash\":\""+new string('0',64)+"\"}");
         Assert.StartsWith("Uninstalled.",Run(true));
         Assert.False(File.Exists(Live("dxgi.dll")));
