@@ -54,7 +54,7 @@ internal static class NativeInstaller
         if (!b) throw new InvalidDataException(text);
     }
 
-    private static bool Hash(string s)
+    private static bool IsHash(string s)
     {
         // \A and \z anchor the match, so a trailing newline is rejected, which '$' would allow.
         return s != null && Regex.IsMatch(s, @"\A[0-9a-fA-F]{64}\z");
@@ -121,8 +121,8 @@ internal static class NativeInstaller
         // A receipt carrying a registration is rejected, and every backup must belong to a listed
         // file.
         Need(r != null && r.files != null && r.backups != null && r.registration == null, "Invalid standalone receipt; files preserved.");
-        foreach (var pair in r.files) Need(Owned(pair.Key) && Hash(pair.Value), "Invalid receipt file.");
-        foreach (var pair in r.backups) Need(r.files.ContainsKey(pair.Key) && Hash(pair.Value), "Invalid original backup entry.");
+        foreach (var pair in r.files) Need(Owned(pair.Key) && IsHash(pair.Value), "Invalid receipt file.");
+        foreach (var pair in r.backups) Need(r.files.ContainsKey(pair.Key) && IsHash(pair.Value), "Invalid original backup entry.");
     }
 
     private static void Atomic(string source, string dest, string temp, string expected)
@@ -188,7 +188,7 @@ internal static class NativeInstaller
         {
             Entry e = log.entries[i]; string target = TargetPath(root, e.name);
             // Duplicate names are rejected so no file is restored twice from different copies.
-            Need(names.Add(e.name) && (e.before == null || Hash(e.before)) && (e.after == null || Hash(e.after)), "Invalid recovery entry.");
+            Need(names.Add(e.name) && (e.before == null || IsHash(e.before)) && (e.after == null || IsHash(e.after)), "Invalid recovery entry.");
             string cur = Digest(target);
             // Every entry is checked before anything is restored. A file matching neither its
             // before nor its after hash has been changed by someone else, so recovery stops
@@ -284,14 +284,14 @@ internal static class NativeInstaller
         string backup = Path.Combine(root, BackupName), legacy = Path.Combine(backup, ".update.json"); Safe(legacy);
         if (!File.Exists(legacy)) return;
         OldJournal old = Read<OldJournal>(legacy);
-        Need(old != null && old.files != null && old.files.Count <= Payload.Length && Hash(old.oldReceiptHash) && Hash(old.newReceiptHash), "Invalid legacy recovery record.");
+        Need(old != null && old.files != null && old.files.Count <= Payload.Length && IsHash(old.oldReceiptHash) && IsHash(old.newReceiptHash), "Invalid legacy recovery record.");
         // The legacy update counts as committed only if the receipt already matches its new hash.
         // Otherwise the old files are restored.
         string receipt = TargetPath(root, ReceiptName), cur = Digest(receipt); bool committed = Equal(cur, old.newReceiptHash);
         Need(committed || Equal(cur, old.oldReceiptHash), "Legacy receipt changed; preserved.");
         foreach (var pair in old.files)
         {
-            Need(Owned(pair.Key) && (pair.Value.oldHash == null || Hash(pair.Value.oldHash)) && Hash(pair.Value.newHash), "Invalid legacy recovery file.");
+            Need(Owned(pair.Key) && (pair.Value.oldHash == null || IsHash(pair.Value.oldHash)) && IsHash(pair.Value.newHash), "Invalid legacy recovery file.");
             string live = Digest(TargetPath(root, pair.Key));
             if (!committed)
             {
