@@ -207,7 +207,7 @@ internal sealed class GlassSettingsPanel : UserControl
             foreach(KeyValuePair<string,NumericUpDown> pair in values) if((int)GetPrivateProfileInt(Section(pair.Key),pair.Key,999,ini())!=(int)pair.Value.Tag) throw new Exception("Reset failed: "+pair.Key);
             // The reset must also clear the tint and leave the event unsignalled.
             if(extra.Checked||dark.Checked||!seam.Checked||flip.Checked||tint.Checked||tintEvent.WaitOne(0)) throw new Exception("Reset toggles failed");
-            for(int p=0;p<3;p++)
+            for(int p=0;p<pages.Count;p++)
             {
                 // DoEvents lets the newly shown page paint before it is captured.
                 SelectedIndex=p; Application.DoEvents();

@@ -342,7 +342,7 @@ internal static class NativeInstaller
             throw new InvalidOperationException("Close MSFS before changing installed files.");
         }
         var expected = StandaloneAppUpdate.ReadInventory(package, false);
-        Need(Equal(Digest(Path.Combine(package, "Standalone-DLSS-Glass-Cockpit-Refresh.exe")), expected.files["Standalone-DLSS-Glass-Cockpit-Refresh.exe"]), "Launcher does not match its signed package.");
+        Need(Equal(Digest(Path.Combine(package, StandaloneAppUpdate.Exe)), expected.files[StandaloneAppUpdate.Exe]), "Launcher does not match its signed package.");
         using (var gate = StandaloneAppUpdate.Enter(root))
         {
             Need(gate != null, "Another installer is working on this simulator folder.");

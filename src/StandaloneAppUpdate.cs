@@ -208,8 +208,8 @@ internal static class StandaloneAppUpdate {
             Require(File.ReadAllText(Path.Combine(dest,"VERSION")).Trim()==release.version, "Package version mismatch.");
             Require(new Version(FileVersionInfo.GetVersionInfo(Path.Combine(dest,Exe)).FileVersion)==ParseVersion(release.version), "Executable version mismatch.");
             Files payload=Read<Files>(Path.Combine(dest,"payload.json"));
-            Require(payload.product==Product && payload.version==release.version && payload.files!=null && payload.files.Count==3, "Wrong simulator payload.");
-            foreach(string f in new string[]{"dxgi.dll","StandaloneGlassGraphics.dll","StandaloneGlass.ini"}) Require(payload.files.ContainsKey(f)&&payload.files[f]==inv.files[f], "Simulator payload hash mismatch.");
+            Require(payload.product==Product && payload.version==release.version && payload.files!=null && payload.files.Count==NativeInstaller.Payload.Length, "Wrong simulator payload.");
+            foreach(string f in NativeInstaller.Payload) Require(payload.files.ContainsKey(f)&&payload.files[f]==inv.files[f], "Simulator payload hash mismatch.");
             // A file that is new in this release must not collide with an existing file or folder
             // that the old inventory does not own.
             foreach(string rel in inv.files.Keys) { string p=SafePath(root,rel); Require(old.files.ContainsKey(rel)||(!File.Exists(p)&&!Directory.Exists(p)), "Update would replace unrelated data: "+rel); }
