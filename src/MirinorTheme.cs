@@ -208,7 +208,7 @@ static class MirinorTheme
     /// Skipped in high contrast so the system draws the title bar. Reading Handle creates the
     /// window handle if it does not exist yet.
     /// </summary>
-    internal static void TitleBar(System.Windows.Forms.Form form)
+    internal static void TitleBar(Form form)
     {
         if (HighContrast) return;
         try

@@ -309,7 +309,7 @@ internal static class NativeInstaller
             if (!Equal(Digest(target), pair.Value.oldHash))
             {
                 if (pair.Value.oldHash == null) { if (File.Exists(target)) File.Delete(target); }
-                else Atomic(Path.Combine(backup, ".update-old-" + pair.Key), target, Path.Combine(backup, ".update-restore-" + pair.Key), pair.Value.oldHash);
+                else Atomic(Path.Combine(backup, ".update-old-" + pair.Key), target, restore, pair.Value.oldHash);
             }
         }
         foreach (var pair in old.files) foreach (string prefix in new[] { ".update-old-", ".update-new-", ".update-restore-" })

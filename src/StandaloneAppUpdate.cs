@@ -89,12 +89,12 @@ internal static class StandaloneAppUpdate {
             // ContentLength is -1 when the header is absent. That passes here, and the read loop
             // enforces the limit instead.
             Require(resp.StatusCode==HttpStatusCode.OK && resp.ContentLength<=limit, "Update server did not return a valid file.");
-            using (Stream stream=resp.GetResponseStream(), ms=new MemoryStream()) {
+            using (Stream stream=resp.GetResponseStream()) using (MemoryStream ms=new MemoryStream()) {
                 Stopwatch watch=Stopwatch.StartNew(); byte[] buffer=new byte[65536]; int n;
                 // Size and a 60-second total time are enforced per chunk, independent of the
                 // per-read timeouts.
                 while((n=stream.Read(buffer,0,buffer.Length))>0) { Require(ms.Length+n<=limit && watch.Elapsed.TotalSeconds<60, "Update download exceeded its limit."); ms.Write(buffer,0,n); }
-                return ((MemoryStream)ms).ToArray();
+                return ms.ToArray();
             }
         }
     }
@@ -351,7 +351,7 @@ internal static class StandaloneAppUpdate {
         int pid=int.Parse(args[1]); long ticks=long.Parse(args[2]);
         // The start time is compared as well as the id so that an unrelated process reusing the id
         // is not waited on. ArgumentException means the process has already exited.
-        try { using(Process p=Process.GetProcessById(pid)) { var started=p.StartTime; if(started.ToUniversalTime().Ticks==ticks) Require(p.WaitForExit(30000),"Close the previous app window to finish updating."); } }
+        try { using(Process p=Process.GetProcessById(pid)) { if(p.StartTime.ToUniversalTime().Ticks==ticks) Require(p.WaitForExit(30000),"Close the previous app window to finish updating."); } }
         catch(ArgumentException) { }
         // When the update fails before a journal exists, "finished" makes the next Startup discard
         // the stage instead of relaunching the helper every time.
